@@ -255,7 +255,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             if ((0 <= m_nNicNo) && (m_nNicNo < pHostEntry.AddressList.Length))
             {
-                return int.Parse(pHostEntry.AddressList[m_nNicNo].ToString());
+                return BitConverter.ToInt32(pHostEntry.AddressList[m_nNicNo].GetAddressBytes(), 0);
             }
             return 2014;
         }

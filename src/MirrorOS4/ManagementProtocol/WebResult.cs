@@ -11,8 +11,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <summary>ステータスコード（通信結果のエラー情報）</summary>
         public int StatusCode { get; private set; }
 
-        /// <summary>Webレスポンス（応答がない場合はnull）</summary>
-        public WebResponse Response { get; private set; }
+        /// <summary>HTTPステータスコード（HTTPの応答がない場合はステータスコードと同じ）</summary>
+        public int HttpStatus { get; private set; }
 
         /// <summary>レスポンス（byte型配列）</summary>
         public byte[] ResponseBytes { get; private set; }
@@ -28,30 +28,39 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public WebResult(int nStatusCode)
         {
             StatusCode = nStatusCode;
+            HttpStatus = nStatusCode;
             ResponseString = string.Empty;
+        }
+
+        /// <summary>Webレスポンスを受信した場合のコンストラクタ</summary>
+        private WebResult(int nStatusCode, WebResponse webResponse)
+            : this(nStatusCode)
+        {
+            HttpWebResponse httpResponse = webResponse as HttpWebResponse;
+            if (null != httpResponse)
+            {
+                HttpStatus = (int)httpResponse.StatusCode;
+            }
         }
 
         /// <summary>byte型配列のレスポンスのコンストラクタ</summary>
         public WebResult(int nStatusCode, WebResponse webResponse, byte[] byData)
-            : this(nStatusCode)
+            : this(nStatusCode, webResponse)
         {
-            Response = webResponse;
             ResponseBytes = byData;
         }
 
         /// <summary>Imageのレスポンスのコンストラクタ</summary>
         public WebResult(int nStatusCode, WebResponse webResponse, Image image)
-            : this(nStatusCode)
+            : this(nStatusCode, webResponse)
         {
-            Response = webResponse;
             ResponseImage = image;
         }
 
         /// <summary>文字列のレスポンスのコンストラクタ</summary>
         public WebResult(int nStatusCode, WebResponse webResponse, string strData)
-            : this(nStatusCode)
+            : this(nStatusCode, webResponse)
         {
-            Response = webResponse;
             ResponseString = strData;
         }
     }

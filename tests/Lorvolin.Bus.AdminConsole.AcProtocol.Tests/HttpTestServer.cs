@@ -30,9 +30,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
 
         public class Reply
         {
-            public int Status = 200;
-            public string Headers = "";
-            public byte[] Body = new byte[0];
+            public int Status;
+            public string Headers;
+            public byte[] Body;
 
             public Reply(int status, string body = "", string headers = "")
             {

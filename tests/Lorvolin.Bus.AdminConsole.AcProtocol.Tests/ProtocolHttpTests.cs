@@ -155,10 +155,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
                 var http = Client(server.Port);
                 int httpState = 0;
                 string response = null;
-                Assert.Equal(200, http.HttpPost("/cgi-bin/set", "application/x-www-form-urlencoded", "a=1&b=2", ref httpState, ref response, false));
+                Assert.Equal(200, http.HttpPost("/cgi-bin/set", "application/x-www-form-urlencoded", "a=1&b=カメラ", ref httpState, ref response, false));
 
                 Assert.Equal(200, httpState);
-                Assert.Equal("posted a=1&b=2", response);
+                Assert.Equal("posted a=1&b=カメラ", response);
                 Assert.Equal("POST", server.Requests[0].Method);
                 Assert.Equal("application/x-www-form-urlencoded", server.Requests[0].Header("Content-Type"));
             }
@@ -248,6 +248,30 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
                     ProtocolHttp.SetCertValidOption(false, false);
                 }
             }
+
+            // A certificate from a trusted CA, but issued for another host name, is refused. Mono's TLS reads
+            // trusted roots from this folder, each named by the OpenSSL subject hash of the CA ("eabfb18e").
+            string trustFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
+            string trustedCa = Path.Combine(trustFolder, "eabfb18e.0");
+            Directory.CreateDirectory(trustFolder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ca.pem"), trustedCa, true);
+            var otherHost = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mismatch.pfx"), "test");
+            using (var server = new HttpTestServer(request => new HttpTestServer.Reply(200, "secure"), otherHost))
+            {
+                int httpState = 0;
+                string response = null;
+                try
+                {
+                    ProtocolHttp.SetCertValidOption(true, false);
+                    Assert.NotEqual(200, Client(server.Port).HttpGet("/", ref httpState, ref response, true));
+                    Assert.Equal(28057, ((CertValidationData)ProtocolHttp.GetCertValidDataTable()["127.0.0.1:" + server.Port]).Result);
+                }
+                finally
+                {
+                    ProtocolHttp.SetCertValidOption(false, false);
+                    File.Delete(trustedCa);
+                }
+            }
         }
 
         [Fact]
@@ -262,6 +286,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
             Assert.True(http.JpegFlameAnalysis(encrypted));
             Assert.Equal((int)ProtocolHttp.eEncryptState.On, http.EncryptState);
             Assert.True(http.JpegFlameAnalysis(plain));
+            Assert.Equal((int)ProtocolHttp.eEncryptState.Off, http.EncryptState);
+
+            // no comment segment, or one whose length runs past the data: not analysed
+            Assert.False(http.JpegFlameAnalysis(new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }));
+            Assert.False(http.JpegFlameAnalysis(new byte[] { 0xFF, 0xD8, 0xFF, 0xFE, 0x00, 0x40, 0x26, 0x00, 0x00, 0x00, 0x01, 0x00 }));
             Assert.Equal((int)ProtocolHttp.eEncryptState.Off, http.EncryptState);
         }
     }

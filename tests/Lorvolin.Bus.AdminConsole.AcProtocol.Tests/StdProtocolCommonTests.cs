@@ -17,11 +17,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
             {
             }
 
-            public int GetImage(string strRelPath, ref WebResult webResult)
+            public int GetImage(string strRelPath, ref WebResult webResult, bool bOutSeg = false)
             {
                 WebRequest webReq = null;
+                string strHttpResult = null;
                 int nRet = CreateBaseWebRequest(BaseUri, PortNo, TimeoutSend, strRelPath, ref webReq);
-                return (200 != nRet) ? nRet : SendRequest(webReq, ResponseTypes.Image, ref webResult);
+                return (200 != nRet) ? nRet
+                    : bOutSeg ? SendRequestOutSeg(webReq, ResponseTypes.Image, ref webResult, ref strHttpResult)
+                    : SendRequest(webReq, ResponseTypes.Image, ref webResult);
             }
         }
 
@@ -36,14 +39,23 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
                 bitmap.Save(stream, ImageFormat.Png);
                 png = stream.ToArray();
             }
-            using (var server = new HttpTestServer(request => new HttpTestServer.Reply(200) { Body = png }))
+            using (var server = new HttpTestServer(request => request.Target == "/snapshot.png" ? new HttpTestServer.Reply(200) { Body = png }
+                : new HttpTestServer.Reply(200, "not an image")))
             {
-                WebResult webResult = null;
-                Assert.Equal(200, new ImageProtocol(server.Port).GetImage("/snapshot.png", ref webResult));
+                foreach (bool bOutSeg in new[] { false, true })
+                {
+                    WebResult webResult = null;
+                    Assert.Equal(200, new ImageProtocol(server.Port).GetImage("/snapshot.png", ref webResult, bOutSeg));
 
-                Assert.Equal(200, webResult.StatusCode);
-                Assert.Equal(new Size(3, 2), webResult.ResponseImage.Size);
-                Assert.Equal(Color.Red.ToArgb(), ((Bitmap)webResult.ResponseImage).GetPixel(1, 1).ToArgb());
+                    Assert.Equal(200, webResult.StatusCode);
+                    Assert.Equal(new Size(3, 2), webResult.ResponseImage.Size);
+                    Assert.Equal(Color.Red.ToArgb(), ((Bitmap)webResult.ResponseImage).GetPixel(1, 1).ToArgb());
+
+                    // a body that is no image is an error, not an exception
+                    webResult = null;
+                    Assert.Equal(2002, new ImageProtocol(server.Port).GetImage("/text", ref webResult, bOutSeg));
+                    Assert.Null(webResult.ResponseImage);
+                }
                 Assert.Equal("/snapshot.png", server.Requests[0].Target);
             }
         }

@@ -429,12 +429,20 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         {
                             if (byJpgData != null)
                             {
-                                //WebResultにWebReponseを設定
+                                //WebResultにWebReponseを設定（Imageが使う間はストリームを開いたままにする）
                                 MemoryStream ms = new MemoryStream(byJpgData);
-                                Image img = Image.FromStream(ms);
-                                ms.Close();
-
-                                webRes = new WebResult(nErrno, webResponse, img);
+                                try
+                                {
+                                    Image img = Image.FromStream(ms);
+                                    webRes = new WebResult(nErrno, webResponse, img);
+                                }
+                                catch (ArgumentException exp1)
+                                {
+                                    // 画像ではない応答
+                                    WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp1, -1);
+                                    nErrno = (int)eOperErr.ErrParamIn;
+                                    webRes = new WebResult(nErrno);
+                                }
                             }
                         }
                         arrayRes = byJpgData;
@@ -620,12 +628,20 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         {
                             if (byJpgData != null)
                             {
-                                //WebResultにWebReponseを設定
+                                //WebResultにWebReponseを設定（Imageが使う間はストリームを開いたままにする）
                                 MemoryStream ms = new MemoryStream(byJpgData);
-                                Image img = Image.FromStream(ms);
-                                ms.Close();
-
-                                webRes = new WebResult(nErrno, webResponse, img);
+                                try
+                                {
+                                    Image img = Image.FromStream(ms);
+                                    webRes = new WebResult(nErrno, webResponse, img);
+                                }
+                                catch (ArgumentException exp1)
+                                {
+                                    // 画像ではない応答
+                                    WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp1, -1);
+                                    nErrno = (int)eOperErr.ErrParamIn;
+                                    webRes = new WebResult(nErrno);
+                                }
                             }
                         }
                         arrayRes = byJpgData;

@@ -66,6 +66,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         private int m_nEncryptState;
         private CertValidationData _certValidData;
         private static Hashtable _certValidDataTable;
+        // サーバー証明書チェック結果の更新の排他用
+        private static readonly object _certValidDataTableLock = new object();
         // サーバー証明書チェックフラグ
         private static bool _certValid = false;
         // 有効期限のサーバー証明書チェックフラグ
@@ -579,9 +581,20 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             var targetByte = (byte)254;
             var indexVal = Array.IndexOf(arrayRes, targetByte);
+            // マーカーがない、または長さフィールドが配列に収まらない場合は解析しない
+            if (0 > indexVal || arrayRes.Length < indexVal + 3)
+            {
+                return false;
+            }
             var nLength = Module1.ntohs((ushort)BitConverter.ToInt16(arrayRes, (indexVal + 1)));
 
             var codeField = indexVal + 2;
+
+            // 長さフィールドが残りのデータより長い場合は解析しない
+            if (arrayRes.Length < codeField + 1 + nLength || arrayRes.Length <= codeField + 5)
+            {
+                return false;
+            }
 
             if (Array.IndexOf(arrayRes, (byte)38, codeField + 1, nLength) >= 0 && arrayRes[codeField + 5] == 1)
                 m_nEncryptState = (int)eEncryptState.On;
@@ -630,10 +643,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 tmpHttpWebRequest.ServerCertificateValidationCallback = OnRemoteCertificateValidationCallback;
 
                 // サーバー証明書チェック結果で同ホスト名のデータがある場合は削除
-                if (_certValidDataTable != null
-                    && _certValidDataTable.ContainsKey(tmpHttpWebRequest.Host) == true)
+                lock (_certValidDataTableLock)
                 {
-                    _certValidDataTable.Remove(tmpHttpWebRequest.Host);
+                    if (_certValidDataTable != null
+                        && _certValidDataTable.ContainsKey(tmpHttpWebRequest.Host) == true)
+                    {
+                        _certValidDataTable.Remove(tmpHttpWebRequest.Host);
+                    }
                 }
 
                 if (!string.IsNullOrEmpty(m_strSendUser))
@@ -876,11 +892,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     }
                 }
 
-                if (null != reqHttp)
+                if (null != exWeb.Response)
                 {
-                    var wr = (HttpWebResponse)reqHttp.GetResponse();
+                    var wr = (HttpWebResponse)exWeb.Response;
                     strResponse = GetProtocolResponseText(wr);
                     nHttpState = GetProtocolStatusCode(wr);
+                    wr.Close();
                 }
             }
             catch (System.SystemException exSys)
@@ -922,16 +939,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 return 2002;
             }
 
-            int nDataLen = sendData.Length;
-            byte[] bSendData = new byte[nDataLen];
-            int i = 0;
-            if (0 < nDataLen)
-            {
-                for (; i < nDataLen; i++)
-                {
-                    bSendData[i] = (byte)sendData[i];
-                }
-            }
+            // 文字列はUTF-8で送信する
+            byte[] bSendData = Encoding.UTF8.GetBytes(sendData);
 
             return SendSplit(reqHttp, httpFileStream, bSendData, ref nHttpState, ref strResponse);
         }
@@ -1029,18 +1038,24 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
 
             // サーバー証明書検証オプションの初期化確認
-            if (_certValidDataTable == null)
+            lock (_certValidDataTableLock)
             {
-                _certValidDataTable = new Hashtable();
+                if (_certValidDataTable == null)
+                {
+                    _certValidDataTable = new Hashtable();
+                }
             }
 
             //サーバー証明書検証オプションがOFFの場合は、ログ出力してtrue返却
             if (!ProtocolHttp._certValid)
             {
                 // サーバー証明書チェック結果で同ホスト名のデータがある場合は削除
-                if (_certValidDataTable.ContainsKey(httpWebRequest.Host) == true)
+                lock (_certValidDataTableLock)
                 {
-                    _certValidDataTable.Remove(httpWebRequest.Host);
+                    if (_certValidDataTable.ContainsKey(httpWebRequest.Host) == true)
+                    {
+                        _certValidDataTable.Remove(httpWebRequest.Host);
+                    }
                 }
 
                 string strAppLogPrm = "";
@@ -1058,6 +1073,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if ((sslPolicyErros & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
             {
                 bool bTimeValidFlg = false;
+                bool bOtherErrFlg = false;
 
                 // nullはありえないはずなのでチェックしない
                 X509ChainStatus[] x509ChainStatus = chain.ChainStatus;
@@ -1073,11 +1089,17 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         bTimeValidFlg = true;
                     }
 
+                    // 有効期限切れ以外のチェーンエラー
+                    if ((x509ChainStatusTmp.Status & ~X509ChainStatusFlags.NotTimeValid) != 0)
+                    {
+                        bOtherErrFlg = true;
+                    }
+
                     SharedInstance.AppLog.Write(AppLogCtrl.LogLevel.LOG_LEVEL_TRACE, "", httpWebRequest.Host, strLogTag, strLogMethod, "チェーンエラー", x509ChainStatusTmp.Status.ToString(), "");
                 }
 
-                // 有効期限切れのエラーを含む場合はチェーンを信頼済みとし、それ以外はサーバー証明書の検証失敗
-                if (bTimeValidFlg)
+                // 有効期限切れのエラーのみの場合はチェーンを信頼済みとし、それ以外はサーバー証明書の検証失敗
+                if (bTimeValidFlg && !bOtherErrFlg)
                 {
                     certValidData.bTrustedChain = true;
                 }
@@ -1091,6 +1113,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             else
             {
                 certValidData.bTrustedChain = true;
+            }
+
+            // サーバー証明書のホスト名が接続先と一致しない場合は、信頼できない証明書として検証失敗
+            if ((sslPolicyErros & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+            {
+                certValidData.bTrustedChain = false;
+                bRet = false;
             }
 
             // 失効の確認が行えない
@@ -1144,13 +1173,16 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
 
             // サーバー証明書チェック結果で同ホスト名のデータがある場合は更新、無い場合は追加
-            if (_certValidDataTable.ContainsKey(httpWebRequest.Host) == true)
+            lock (_certValidDataTableLock)
             {
-                _certValidDataTable[httpWebRequest.Host] = certValidData;
-            }
-            else
-            {
-                _certValidDataTable.Add(httpWebRequest.Host, certValidData);
+                if (_certValidDataTable.ContainsKey(httpWebRequest.Host) == true)
+                {
+                    _certValidDataTable[httpWebRequest.Host] = certValidData;
+                }
+                else
+                {
+                    _certValidDataTable.Add(httpWebRequest.Host, certValidData);
+                }
             }
 
             return (bRet);

@@ -49,6 +49,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public Int32 Timeout
         {
             get { return this.m_nTimeout; }
+            set { this.m_nTimeout = value; }
         }
 
         /// <summary>

@@ -104,6 +104,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 socket = new Socket(AddressFamily.InterNetwork, (SocketType)nSocketType, (ProtocolType)nProtocolType);
                 socket.EnableBroadcast = bEnableRecvBroadcast;
+                socket.ReceiveTimeout = m_nSocketRecvTimeout;
+                socket.SendTimeout = m_nSocketSendTimeout;
                 socket.Bind(new IPEndPoint(bindAddress, nRecvPortNo));
             }
             catch (Exception ex)

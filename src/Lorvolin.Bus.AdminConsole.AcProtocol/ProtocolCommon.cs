@@ -253,9 +253,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 return 2014;
             }
 
-            if ((0 <= m_nNicNo) && (m_nNicNo < pHostEntry.AddressList.Length))
+            // NIC指定なし（-1）の場合は先頭のアドレス
+            int nAddrIndex = (0 <= m_nNicNo) ? m_nNicNo : 0;
+            if (nAddrIndex < pHostEntry.AddressList.Length)
             {
-                return BitConverter.ToInt32(pHostEntry.AddressList[m_nNicNo].GetAddressBytes(), 0);
+                return BitConverter.ToInt32(pHostEntry.AddressList[nAddrIndex].GetAddressBytes(), 0);
             }
             return 2014;
         }
@@ -358,7 +360,15 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             if (null != m_pSocket)
             {
-                m_pSocket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    m_pSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (SocketException ex)
+                {
+                    // 未接続のデータグラムソケットはShutdownできないが、Closeは行う
+                    m_strLastOsErr = ex.Message;
+                }
                 m_pSocket.Close();
                 m_pSocket.Dispose();
             }
@@ -480,7 +490,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 if (0 < nRecvDataLen)
                 {
-                    pPrm.ThisPtr.AddRecvPacket(pPrm.RecvBuf);
+                    // 受信した長さだけを格納する
+                    pPrm.ThisPtr.AddRecvPacket(pPrm.RecvBuf.Take(nRecvDataLen).ToArray());
                 }
             }
             catch (NullReferenceException ex)
@@ -654,6 +665,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 try
                 {
                     m_AsyncRecvEventLock.Reset();
+                    // Resetの前に終了が通知されていた場合は、受信を待たずに終了する
+                    if (aParm._bEndRequestFlag)
+                    {
+                        break;
+                    }
 
                     EndPoint point;
                     point = pRecvEndPoint;

@@ -94,6 +94,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 thException = ex;
                 SharedInstance.AppLog.WriteOld((string.Format("Ping Start.{0:s} text:={1:s}", ConvertIp.ToString(pingData.IpAddr), thException.Message)));
+                pingData.Result = 2003;
             }
             finally
             {
@@ -169,6 +170,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 // Ping 実行
                 int result = to.PingTTL(target, pingData.Timeout);
+                // Ping状態は結果のコールバックの前に設定する
+                int nStatus = to.m_nIcmpState;
+                pingData.IcmpState = nStatus;
 
                 if (200 != result)
                 {
@@ -183,9 +187,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // call delegate (Ping処理結果)
                     pingCallback(pingData);
                 }
-
-                int nStatus = to.m_nIcmpState;
-                pingData.IcmpState = nStatus;
             }
             catch (Exception ex)
             {
@@ -271,7 +272,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nCnt = (nIpHostTo - nIpHostFrom) + 1;
             int nIndex = 0, vIndex, vIpAddr;
 
-            PingData[] pingArry = new PingData[nCnt];
+            PingData[] pingArry = new PingData[Math.Max(nCnt, 0)];
 
             if (0 < nCnt)
             {
@@ -319,6 +320,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             if ((null == Ping) || (Ping.ThreadState == ThreadState.Stopped))
                             {
                                 RecvPingThreadID[index] = new Thread(new ParameterizedThreadStart(PingThread));
+                                pingDataArry[ipInAddrIx].Timeout = pingTimeout;
                                 RecvPingThreadID[index].Start(pingDataArry[ipInAddrIx]);
 
                                 ipInAddrIx++;
@@ -524,6 +526,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             {
                                 RecvPingThreadID[index] = new Thread(new ParameterizedThreadStart(PingTTLThread));
                                 object[] args = new object[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.Max];
+                                pingDataArry[ipInAddrIx].Timeout = pingTimeout;
                                 args[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.PingData] = pingDataArry[ipInAddrIx];
                                 args[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.Callback] = callback;
                                 args[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.CancelTokenSrc] = cancelTokenSrc;

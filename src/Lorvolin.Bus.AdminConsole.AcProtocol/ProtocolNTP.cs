@@ -123,6 +123,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     winTimeServiceCtrl.Stop();
                     // 'Windows Time service' was stopped here
                     m_bStopedWin32TimeService = true;
+                    // Stop is asynchronous: wait until the service has released port 123
+                    winTimeServiceCtrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
                 catch (ComponentModel.Win32Exception ex_CompStop)
                 {
@@ -132,6 +134,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 catch (InvalidOperationException ex_InvalidOpeStop)
                 {
                     this.m_strLastOsErr = ex_InvalidOpeStop.Message;
+                    return 2024;
+                }
+                catch (System.ServiceProcess.TimeoutException ex_TimeoutStop)
+                {
+                    this.m_strLastOsErr = ex_TimeoutStop.Message;
                     return 2024;
                 }
             }

@@ -1,7 +1,8 @@
 // Stand-in for the Windows service control manager (System.ServiceProcess.ServiceController).
 // Mono's ServiceController throws NotImplementedException on Linux, so ProtocolNTP's stop and restart
 // of the Windows Time service runs against this: no real service is touched. A service's state is kept
-// per name for the whole process; each starts Running and stoppable, and Stop/Start change it.
+// per name for the whole process; each starts Running and stoppable, Stop/Start change it at once,
+// and WaitForStatus polls it.
 using System.Collections.Generic;
 
 namespace System.ServiceProcess
@@ -12,6 +13,14 @@ namespace System.ServiceProcess
         Stopped = 1,
         StopPending = 3,
         Running = 4,
+    }
+
+    /// <summary>Thrown when WaitForStatus times out</summary>
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message)
+        {
+        }
     }
 
     /// <summary>Stand-in service controller</summary>
@@ -46,6 +55,20 @@ namespace System.ServiceProcess
         public void Stop()
         {
             SetStatus(ServiceControllerStatus.Stopped);
+        }
+
+        /// <summary>Waits until the service reaches the state, or throws TimeoutException after the timeout</summary>
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime timeLimit = DateTime.Now + timeout;
+            while (desiredStatus != Status)
+            {
+                if (DateTime.Now >= timeLimit)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
+                Threading.Thread.Sleep(100);
+            }
         }
 
         /// <summary>Starts the service</summary>

@@ -58,12 +58,43 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
                 {
                     cancelSource.Cancel();
                 }
-                new ProtocolIcmp().PingTTL(ref list, 2000, 32, p => { lock (calls) calls.Add(Tuple.Create(p.IpAddr, p.Result)); }, cancelSource);
+                var states = new List<int>();
+                new ProtocolIcmp().PingTTL(ref list, 2000, 32, p => { lock (calls) { calls.Add(Tuple.Create(p.IpAddr, p.Result)); states.Add(p.IcmpState); } }, cancelSource);
 
                 foreach (PingData p in list)
                 {
                     Assert.Equal(new[] { 200, cancel ? 18001 : 200 }, calls.Where(c => c.Item1 == p.IpAddr).Select(c => c.Item2));
                 }
+                // the result call carries the ping's state
+                Assert.Equal(cancel ? 0 : 2, states.Count(s => (int)IPStatus.Success == s));
+            }
+        }
+
+        [Fact]
+        public void ListPingsWaitTheCallersTimeoutForAHostThatDoesNotAnswer()
+        {
+            // 169.254.78.2 is on a veth link whose other end sits, without that address, in a namespace of this test
+            Run("ip", "netns add acping");
+            Run("ip", "link add acping0 type veth peer name acping1 netns acping");
+            try
+            {
+                Run("ip", "addr add 169.254.78.1/30 dev acping0");
+                Run("ip", "link set acping0 up");
+                Run("ip", "-n acping link set acping1 up");
+                var watch = Stopwatch.StartNew();
+                PingData[] list = { new PingData(Address("169.254.78.2")) };
+                new ProtocolIcmp().Ping(ref list, 500);
+                PingData[] ttlList = { new PingData(Address("169.254.78.2")) };
+                new ProtocolIcmp().PingTTL(ref ttlList, 500, 32, p => { }, null);
+
+                Assert.Equal(2003, list[0].Result);
+                Assert.Equal(2003, ttlList[0].Result);
+                Assert.True(watch.ElapsedMilliseconds < 10000, watch.ElapsedMilliseconds + " ms");
+            }
+            finally
+            {
+                Run("ip", "link del acping0");
+                Run("ip", "netns del acping");
             }
         }
 

@@ -42,6 +42,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
         {
             var udp = new UdpProtocol();
             udp.pubClearRecvPacket();
+
+            // Term with nothing sent closes the socket too, so the port can be bound again
+            Assert.Equal(200, udp.Init(47123));
+            udp.Term();
+            Assert.Null(udp.SocketObj);
             Assert.Equal(200, udp.Init(47123));
 
             byte[] data = { 0x11, 0x22, 0x33 };
@@ -51,9 +56,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
             }
             byte[] packet = udp.WaitHeadRecvPacket(5000);
 
-            Assert.NotNull(packet);
-            Assert.Equal(64, packet.Length);
-            Assert.Equal(data, new[] { packet[0], packet[1], packet[2] });
+            Assert.Equal(data, packet);
             var term = new Thread(udp.Term);
             term.Start();
             Assert.True(term.Join(5000), "TermProtocol did not end the receive thread");

@@ -20,7 +20,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocolSample
             }
             string strHost = args[0];
             int nPortNo = int.Parse(args[1]);
-            IPAddress ipAddress = Dns.GetHostAddresses(strHost).First(a => AddressFamily.InterNetwork == a.AddressFamily);
+            IPAddress ipAddress = Dns.GetHostAddresses(strHost).FirstOrDefault(a => AddressFamily.InterNetwork == a.AddressFamily);
+            if (null == ipAddress)
+            {
+                Console.WriteLine("{0}: no IPv4 address", strHost);
+                return 1;
+            }
 
             // Ping
             ProtocolIcmp icmp = new ProtocolIcmp();

@@ -222,6 +222,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             : base((BootpInfoDevice)src)
         {
             this.m_pCodeBlocks = src.m_pCodeBlocks;
+            this.m_Condition = src.m_Condition;
+            this.m_ErrorInformation = src.m_ErrorInformation;
+            this.m_OperationCode = src.m_OperationCode;
+            this.m_RetValue = src.m_RetValue;
 
             return;
         }

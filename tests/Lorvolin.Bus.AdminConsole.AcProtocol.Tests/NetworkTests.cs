@@ -93,7 +93,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
             }
             finally
             {
-                Run("ip", "link del acping0");
+                // deleting the namespace deletes its end of the link, and so the link
                 Run("ip", "netns del acping");
             }
         }

@@ -253,8 +253,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
             // trusted roots from this folder, each named by the OpenSSL subject hash of the CA ("eabfb18e").
             string trustFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust");
             string trustedCa = Path.Combine(trustFolder, "eabfb18e.0");
-            Directory.CreateDirectory(trustFolder);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ca.pem"), trustedCa, true);
             var otherHost = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mismatch.pfx"), "test");
             using (var server = new HttpTestServer(request => new HttpTestServer.Reply(200, "secure"), otherHost))
             {
@@ -262,6 +260,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol.Tests
                 string response = null;
                 try
                 {
+                    Directory.CreateDirectory(trustFolder);
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ca.pem"), trustedCa, true);
                     ProtocolHttp.SetCertValidOption(true, false);
                     Assert.NotEqual(200, Client(server.Port).HttpGet("/", ref httpState, ref response, true));
                     Assert.Equal(28057, ((CertValidationData)ProtocolHttp.GetCertValidDataTable()["127.0.0.1:" + server.Port]).Result);

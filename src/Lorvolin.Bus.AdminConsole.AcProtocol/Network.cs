@@ -52,10 +52,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             System.Net.NetworkInformation.NetworkInterface[] interfaceArry = null;
             System.Net.NetworkInformation.IPInterfaceProperties interfaceProperties = null;
             System.Net.NetworkInformation.UnicastIPAddressInformationCollection unicastIPAddressInformationCollection = null;
-            System.Net.IPAddress ipAman = null;
+            System.Net.IPAddress ipMask = null;
             System.Net.NetworkInformation.GatewayIPAddressInformationCollection gatewayIpAddressInfoCollection = null;
             byte[] ipAddrBuf = null;
-            byte[] ipAmanBuf = null;
+            byte[] ipMaskBuf = null;
             int nCnt = 0;
             int nIpAddr = 0;
             int nIpSubnet = 0;
@@ -89,8 +89,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             try
             {
                 ipAddrBuf = null;
-                ipAmanBuf = null;
-                ipAman = null;
+                ipMaskBuf = null;
+                ipMask = null;
                 gatewayIpAddressInfoCollection = null;
                 for (nIndex = 0; nIndex < interfaceArry.Length; nIndex++)
                 {
@@ -129,13 +129,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         continue;
                     }
                     nIpAddr = (((ipAddrBuf[3] << 8 | ipAddrBuf[2]) << 8 | ipAddrBuf[1]) << 8 | ipAddrBuf[0]);
-                    ipAman = unicastIPAddressInformationCollection[nLocalIpAddr].IPv4Mask;
-                    if (null == ipAman)
+                    ipMask = unicastIPAddressInformationCollection[nLocalIpAddr].IPv4Mask;
+                    if (null == ipMask)
                     {
                         continue;
                     }
-                    ipAmanBuf = ipAman.GetAddressBytes();
-                    nIpSubnet = (((ipAmanBuf[3] << 8 | ipAmanBuf[2]) << 8 | ipAmanBuf[1]) << 8 | ipAmanBuf[0]);
+                    ipMaskBuf = ipMask.GetAddressBytes();
+                    nIpSubnet = (((ipMaskBuf[3] << 8 | ipMaskBuf[2]) << 8 | ipMaskBuf[1]) << 8 | ipMaskBuf[0]);
                     gatewayIpAddressInfoCollection = interfaceProperties.GatewayAddresses;
                     if (null == gatewayIpAddressInfoCollection)
                     {

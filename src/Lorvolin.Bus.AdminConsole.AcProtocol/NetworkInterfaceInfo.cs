@@ -17,7 +17,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         private int m_nGatewayAddr;
 
-        private bool m_nWiredNicFlg = false;
+        private bool m_bWiredNicFlg = false;
 
 
 
@@ -56,7 +56,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                return (m_nWiredNicFlg);
+                return (m_bWiredNicFlg);
             }
         }
 
@@ -71,7 +71,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             this.m_nIPv4Address = ipV4Address;
             this.m_nSubnetMask = subnetMask;
             this.m_nGatewayAddr = gatewayAddress;
-            this.m_nWiredNicFlg = wiredNicFlg;
+            this.m_bWiredNicFlg = wiredNicFlg;
             return;
         }
         public NetworkInterfaceInfo(int nicNo, string description, byte[] macAddress)

@@ -119,11 +119,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <value>リクエスト再実行情報への参照</value>
         public RequestRetryInfo RequestRetryInto
         {
-            get { return m_nRequestRetryInfo; }
+            get { return m_RequestRetryInfo; }
         }
 
         /// <summary>リクエスト再実行情報への参照</summary>
-        private RequestRetryInfo m_nRequestRetryInfo;
+        private RequestRetryInfo m_RequestRetryInfo;
 
         /// <summary>ソケットオブジェクトへの参照</summary>
         /// <value>ソケットオブジェクトへの参照</value>
@@ -332,7 +332,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             m_pRecvPacketData = null;
 
-            m_nRequestRetryInfo = new RequestRetryInfo();
+            m_RequestRetryInfo = new RequestRetryInfo();
         }
 
         /// <summary>プロトコル通信クラスの初期化を行う関数</summary>

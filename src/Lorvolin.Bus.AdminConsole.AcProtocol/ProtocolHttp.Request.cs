@@ -37,7 +37,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             m_strHdrRefer = string.Empty;
             m_strHdrAcceptLang = string.Empty;
             m_strHdrAcceptEncoding = string.Empty;
-            m_strHdeConnection = string.Empty;
+            m_strHdrConnection = string.Empty;
             m_nRetryCnt = 0;
             m_nRetryInterval = 1000;
             m_nEncryptState = (int)eEncryptState.Off;

@@ -60,7 +60,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         private string m_strHdrRefer;
         private string m_strHdrAcceptLang;
         private string m_strHdrAcceptEncoding;
-        private string m_strHdeConnection;
+        private string m_strHdrConnection;
         private int m_nRetryCnt;
         private int m_nRetryInterval;
         private int m_nEncryptState;
@@ -272,8 +272,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         public string RequestHeaderConnection
         {
-            get { return m_strHdeConnection; }
-            set { m_strHdeConnection = value; }
+            get { return m_strHdrConnection; }
+            set { m_strHdrConnection = value; }
         }
 
         /// <summary>
@@ -688,9 +688,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     tmpHttpWebRequest.Headers.Add("Accept-Encoding:" + m_strHdrAcceptEncoding);
                 }
 
-                if (!string.IsNullOrEmpty(m_strHdeConnection))
+                if (!string.IsNullOrEmpty(m_strHdrConnection))
                 {
-                    tmpHttpWebRequest.Connection = m_strHdeConnection;
+                    tmpHttpWebRequest.Connection = m_strHdrConnection;
                 }
 
                 WebProxy webProxy = m_Proxy;
@@ -1018,9 +1018,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="sender">メソッドを呼び出したオブジェクト</param>
         /// <param name="certificate">サーバー証明書</param>
         /// <param name="chain">X.509証明書チェーン</param>
-        /// <param name="sslPolicyErros">サーバー証明書検証のデータエラー</param>
+        /// <param name="sslPolicyErrors">サーバー証明書検証のデータエラー</param>
         /// <returns>上位層が使用する証明書の信頼性</returns>
-        private static bool OnRemoteCertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErros)
+        private static bool OnRemoteCertificateValidationCallback(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             bool bRet = true;
             CertValidationData certValidData = new CertValidationData();
@@ -1067,10 +1067,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             certValidData.SetServerData(certificate);
             certValidData.SetRootData(chain);
 
-            SharedInstance.AppLog.Write(AppLogCtrl.LogLevel.LOG_LEVEL_TRACE, "", httpWebRequest.Host, strLogTag, strLogMethod, "エラー値の出力", sslPolicyErros.ToString(), "");
+            SharedInstance.AppLog.Write(AppLogCtrl.LogLevel.LOG_LEVEL_TRACE, "", httpWebRequest.Host, strLogTag, strLogMethod, "エラー値の出力", sslPolicyErrors.ToString(), "");
 
             // チェックエラーが発生
-            if ((sslPolicyErros & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
             {
                 bool bTimeValidFlg = false;
                 bool bOtherErrFlg = false;
@@ -1116,14 +1116,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
 
             // サーバー証明書のホスト名が接続先と一致しない場合は、信頼できない証明書として検証失敗
-            if ((sslPolicyErros & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+            if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
             {
                 certValidData.bTrustedChain = false;
                 bRet = false;
             }
 
             // 失効の確認が行えない
-            if ((sslPolicyErros & SslPolicyErrors.RemoteCertificateNotAvailable) != 0)
+            if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNotAvailable) != 0)
             {
                 certValidData.bNotRevoded = false;
                 bRet = false;

@@ -53,7 +53,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             const bool IS_MUTEX_OWNER = true;
             PingData pingData = (PingData)(threadParameter);
-            ProtocolIcmp to = null;
+            ProtocolIcmp protocolIcmp = null;
             Exception thException = null;
             IPAddress target = null;
             bool bIsOwner;
@@ -65,7 +65,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // Avoid multiple threads trying to create new ProtocolIcmp instance simultaneously
                 //
                 bIsOwner = s_pingPrepareMutex.WaitOne();
-                to = new ProtocolIcmp();
+                protocolIcmp = new ProtocolIcmp();
 
                 if (IS_MUTEX_OWNER == bIsOwner)
                 {
@@ -75,7 +75,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
 
                 target = new IPAddress(Network.IntIPv4AddrToByteArry(pingData.IpAddr));
-                int result = to.Ping(target, pingData.Timeout);
+                int result = protocolIcmp.Ping(target, pingData.Timeout);
 
                 if (200 != result)
                 {
@@ -86,7 +86,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     pingData.Result = 200;
                 }
 
-                int nStatus = to.m_nIcmpState;
+                int nStatus = protocolIcmp.m_nIcmpState;
                 pingData.IcmpState = nStatus;
 
             }
@@ -104,8 +104,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
             }
 
-            if( null != to ) {
-                to.Dispose();
+            if( null != protocolIcmp ) {
+                protocolIcmp.Dispose();
             }
         }
 
@@ -118,7 +118,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             const bool IS_MUTEX_OWNER = true;
 
             PingData pingData;
-            ProtocolIcmp to = null;
+            ProtocolIcmp protocolIcmp = null;
             ProtocolIcmp.DelegateCallbackPingExecute pingCallback;
             bool bIsOwner;
             object[] objectArry;
@@ -157,7 +157,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // Avoid multiple threads trying to create new ProtocolIcmp instance simultaneously
                 //
                 bIsOwner = s_pingPrepareMutex.WaitOne();
-                to = new ProtocolIcmp();
+                protocolIcmp = new ProtocolIcmp();
 
                 if (IS_MUTEX_OWNER == bIsOwner)
                 {
@@ -169,9 +169,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 target = new IPAddress(Network.IntIPv4AddrToByteArry(pingData.IpAddr));
 
                 // Ping 実行
-                int result = to.PingTTL(target, pingData.Timeout);
+                int result = protocolIcmp.PingTTL(target, pingData.Timeout);
                 // Ping状態は結果のコールバックの前に設定する
-                int nStatus = to.m_nIcmpState;
+                int nStatus = protocolIcmp.m_nIcmpState;
                 pingData.IcmpState = nStatus;
 
                 if (200 != result)
@@ -206,8 +206,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
             }
 
-            if( null != to ) {
-                to.Dispose();
+            if( null != protocolIcmp ) {
+                protocolIcmp.Dispose();
             }
         }
         #endregion Local method
@@ -304,7 +304,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // Initialize Ping transmission class
                 m_nTimeout = pingTimeout;
                 // open the Ping thread
-                Thread[] RecvPingThreadID = new Thread[64];
+                Thread[] pingThreads = new Thread[64];
 
                 // To protect the ProtocolIcmp instance that creates a new Ping thread.
                 s_pingPrepareMutex = new Mutex(false, "SYSTEMADMIN_PING_PREPARE_MUTEX");
@@ -314,14 +314,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     if (ipInAddrIx < pingDataArry.Length)
                     {
-                        for (int index = 0; index < RecvPingThreadID.Length; index++)
+                        for (int index = 0; index < pingThreads.Length; index++)
                         {
-                            Thread Ping = RecvPingThreadID[index];
-                            if ((null == Ping) || (Ping.ThreadState == ThreadState.Stopped))
+                            Thread pingThread = pingThreads[index];
+                            if ((null == pingThread) || (pingThread.ThreadState == ThreadState.Stopped))
                             {
-                                RecvPingThreadID[index] = new Thread(new ParameterizedThreadStart(PingThread));
+                                pingThreads[index] = new Thread(new ParameterizedThreadStart(PingThread));
                                 pingDataArry[ipInAddrIx].Timeout = pingTimeout;
-                                RecvPingThreadID[index].Start(pingDataArry[ipInAddrIx]);
+                                pingThreads[index].Start(pingDataArry[ipInAddrIx]);
 
                                 ipInAddrIx++;
 
@@ -336,10 +336,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     {
                         // Wait until all threads are over
                         int stillRunning = 0;
-                        for (int index = 0; index < RecvPingThreadID.Length; index++)
+                        for (int index = 0; index < pingThreads.Length; index++)
                         {
-                            Thread Ping = RecvPingThreadID[index];
-                            if (null != Ping && Ping.ThreadState != ThreadState.Stopped)
+                            Thread pingThread = pingThreads[index];
+                            if (null != pingThread && pingThread.ThreadState != ThreadState.Stopped)
                             {
                                 stillRunning = 1;
                                 break;
@@ -509,7 +509,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 m_nTimeout = pingTimeout;
                 m_segmentHopLimit = segmentHopLimit;
                 // Start ping thread
-                Thread[] RecvPingThreadID = new Thread[64];
+                Thread[] pingThreads = new Thread[64];
 
                 // To protect the ProtocolIcmp instance that creates a new Ping thread.
                 s_pingPrepareMutex = new Mutex(false, "SYSTEMADMIN_PING_PREPARE_MUTEX");
@@ -519,18 +519,18 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     if (ipInAddrIx < pingDataArry.Length)
                     {
-                        for (int index = 0; index < RecvPingThreadID.Length; index++)
+                        for (int index = 0; index < pingThreads.Length; index++)
                         {
-                            Thread Ping = RecvPingThreadID[index];
-                            if ((null == Ping) || (Ping.ThreadState == ThreadState.Stopped))
+                            Thread pingThread = pingThreads[index];
+                            if ((null == pingThread) || (pingThread.ThreadState == ThreadState.Stopped))
                             {
-                                RecvPingThreadID[index] = new Thread(new ParameterizedThreadStart(PingTTLThread));
+                                pingThreads[index] = new Thread(new ParameterizedThreadStart(PingTTLThread));
                                 object[] args = new object[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.Max];
                                 pingDataArry[ipInAddrIx].Timeout = pingTimeout;
                                 args[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.PingData] = pingDataArry[ipInAddrIx];
                                 args[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.Callback] = callback;
                                 args[(int)ProtocolIcmp.eThreadParmPingTTLIProperty.CancelTokenSrc] = cancelTokenSrc;
-                                RecvPingThreadID[index].Start(args);
+                                pingThreads[index].Start(args);
 
                                 ipInAddrIx++; // Go to next IP address
 
@@ -545,10 +545,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     {
                         // Check if the thread is over
                         int stillRunning = 0;
-                        for (int index = 0; index < RecvPingThreadID.Length; index++)
+                        for (int index = 0; index < pingThreads.Length; index++)
                         {
-                            Thread Ping = RecvPingThreadID[index];
-                            if (null != Ping && Ping.ThreadState != ThreadState.Stopped)
+                            Thread pingThread = pingThreads[index];
+                            if (null != pingThread && pingThread.ThreadState != ThreadState.Stopped)
                             {
                                 stillRunning = 1;
                                 break;

@@ -68,7 +68,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         #region Local fields
 
         // Stop the Windows Time service if it is running
-        private bool m_bStopedWin32TimeService = false;
+        private bool m_bStoppedWin32TimeService = false;
         #endregion Local fields
 
         #region Method
@@ -96,7 +96,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 return 200;
             }
 
-            m_bStopedWin32TimeService = false;
+            m_bStoppedWin32TimeService = false;
             ServiceController winTimeServiceCtrl = new ServiceController();
             // サービス名を設定 = 'Windows Timeサービス'
             winTimeServiceCtrl.ServiceName = "W32Time";
@@ -122,7 +122,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // Stop the 'Windows Time service' service
                     winTimeServiceCtrl.Stop();
                     // 'Windows Time service' was stopped here
-                    m_bStopedWin32TimeService = true;
+                    m_bStoppedWin32TimeService = true;
                     // Stop is asynchronous: wait until the service has released port 123
                     winTimeServiceCtrl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
@@ -155,7 +155,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             this.TermProtocol();
 
-            if( true == m_bStopedWin32TimeService )
+            if( true == m_bStoppedWin32TimeService )
             {
                 ServiceController winTimeServiceCtrl = new ServiceController();
                 // Set the service name = 'Windows Time Service'

@@ -29,7 +29,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strPass">パスワード</param>
         protected StdProtocolCommon(string strUriScheme, string strHost, int nPortNo, int nTimeout, string strUser, string strPass)
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -45,11 +45,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 UserName = strUser;
                 Password = strPass;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -68,7 +68,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strPass">パスワード</param>
         protected StdProtocolCommon(string strUriScheme, string strHost, int nTimeout, string strUser, string strPass)
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -86,11 +86,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 UserName = strUser;
                 Password = strPass;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -109,7 +109,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strPass">パスワード</param>
         protected StdProtocolCommon(string strUriScheme, int nIPv4Addr, int nPortNo, int nTimeout, string strUser, string strPass)
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -122,11 +122,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 UserName = strUser;
                 Password = strPass;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -145,7 +145,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strPass">パスワード</param>
         protected StdProtocolCommon(string strUriScheme, int nIPv4Addr, int nTimeout, string strUser, string strPass)
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -160,11 +160,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 UserName = strUser;
                 Password = strPass;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -183,7 +183,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strPass">パスワード</param>
         protected StdProtocolCommon(string strUriScheme, IPAddress iPAddr, int nPortNo, int nTimeout, string strUser, string strPass)
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -195,11 +195,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 UserName = strUser;
                 Password = strPass;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -218,7 +218,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strPass">パスワード</param>
         protected StdProtocolCommon(string strUriScheme, IPAddress iPAddr, int nTimeout, string strUser, string strPass)
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -232,11 +232,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 UserName = strUser;
                 Password = strPass;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -248,7 +248,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         protected StdProtocolCommon()
         {
-            bool bSweepFlag = false;
+            bool bSucceeded = false;
 
             try
             {
@@ -261,11 +261,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 strWork = string.Empty;
                 Password = strWork;
                 m_strLastOsErr = string.Empty;
-                bSweepFlag = true;
+                bSucceeded = true;
             }
             finally
             {
-                if (true != bSweepFlag)
+                if (true != bSucceeded)
                 {
                     Dispose(true);
                 }
@@ -789,13 +789,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             if (typeof(FtpWebResponse) == webRes.GetType())
             {
-                FtpWebResponse webRar = (FtpWebResponse)webRes;
-                return (int)webRar.StatusCode;
+                FtpWebResponse ftpWebRes = (FtpWebResponse)webRes;
+                return (int)ftpWebRes.StatusCode;
             }
             if (typeof(HttpWebResponse) == webRes.GetType())
             {
-                HttpWebResponse webRar = (HttpWebResponse)webRes;
-                return (int)webRar.StatusCode;
+                HttpWebResponse httpWebRes = (HttpWebResponse)webRes;
+                return (int)httpWebRes.StatusCode;
             }
 
             return (int)eOperErr.ErrResponsStatusCode;

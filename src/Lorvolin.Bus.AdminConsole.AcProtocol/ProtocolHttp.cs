@@ -110,7 +110,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strUser">アクセス認証ユーザ</param>
         /// <param name="strPass">アクセス認証パスワード</param>
         public ProtocolHttp(IPAddress iPAddr, int nPortNo, string strUser, string strPass)
-        : base(Uri.UriSchemeHttp, iPAddr, nPortNo, 15000, strUser, strPass)
+        : base(Uri.UriSchemeHttp, iPAddr, nPortNo, (int)eTimeout.Default, strUser, strPass)
         {
             bool bSucceeded = false;
             try
@@ -133,7 +133,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strUser">アクセス認証ユーザ</param>
         /// <param name="strPass">アクセス認証パスワード</param>
         public ProtocolHttp(int nIP, int nPortNo, string strUser, string strPass)
-        : base(Uri.UriSchemeHttp, nIP, nPortNo, 15000, strUser, strPass)
+        : base(Uri.UriSchemeHttp, nIP, nPortNo, (int)eTimeout.Default, strUser, strPass)
         {
             bool bSucceeded = false;
             try
@@ -180,14 +180,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="strUser">アクセス認証ユーザ</param>
         /// <param name="strPass">アクセス認証パスワード</param>
         public ProtocolHttp(String strHost, int nPortNo, string strUser, string strPass)
-        : base(Uri.UriSchemeHttp, strHost, nPortNo , 15000, strUser, strPass)
+        : base(Uri.UriSchemeHttp, strHost, nPortNo , (int)eTimeout.Default, strUser, strPass)
         {
             bool bSucceeded = false;
             try
             {
                 InitMember();
-                int nVal = (int)this.m_BaseUri.Port;
-                this.m_nPortNo = nVal;          //Portを正しく更新
+                this.m_nPortNo = this.m_BaseUri.Port;          //Portを正しく更新
                 bSucceeded = true;
             }
             finally
@@ -212,8 +211,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             try
             {
                 InitMember();
-                int nVal = (int)this.m_BaseUri.Port;
-                this.m_nPortNo = nVal;          //Portを正しく更新
+                this.m_nPortNo = this.m_BaseUri.Port;          //Portを正しく更新
                 bSucceeded = true;
             }
             finally
@@ -344,17 +342,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int HttpGet(string relPath, ref int httpState, ref string strResponse, Boolean bHttps)
         {
             int nRet;
-            string strHttpResult = null;
-            string relPath_enc = null;
-            char[] response;
+            string strHttpResult = string.Empty;
+            string relPath_enc = string.Empty;
             byte[] bResponse = null;
-            strHttpResult = string.Empty;
-            relPath_enc = string.Empty;
             nRet = HttpGet(relPath, ref httpState, ref bResponse, ref strHttpResult, ref relPath_enc, bHttps);
             if (HTTP_STATUS_OK != nRet)
                 return nRet;
-            response = System.Text.Encoding.UTF8.GetChars(bResponse);
-            strResponse = new string(response);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bResponse));
             return HTTP_STATUS_OK;
         }
 
@@ -368,17 +362,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int HttpGet(string relPath, ref int httpState, ref string strResponse)
         {
             int nRet;
-            string strHttpResult = null;
-            string relPath_enc = null;
+            string strHttpResult = string.Empty;
+            string relPath_enc = string.Empty;
             byte[] bResponse = null;
-            char[] response;
-            strHttpResult = string.Empty;
-            relPath_enc = string.Empty;
             nRet = HttpGet(relPath, ref httpState, ref bResponse, ref strHttpResult, ref relPath_enc);
             if (HTTP_STATUS_OK != nRet)
                 return nRet;
-            response = System.Text.Encoding.UTF8.GetChars(bResponse);
-            strResponse = new string(response);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bResponse));
             return HTTP_STATUS_OK;
         }
 
@@ -405,17 +395,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int HttpGetDigest(string relPath, ref int httpState, ref string strResponse, bool bHttps)
         {
             int nRet;
-            string relPath_enc = null;
-            string strHttpResult = null;
-            char[] response;
+            string relPath_enc = string.Empty;
+            string strHttpResult = string.Empty;
             byte[] bResponse = null;
-            strHttpResult = string.Empty;
-            relPath_enc = string.Empty;
             nRet = HttpGetDigest(relPath, ref httpState, ref bResponse, ref strHttpResult, ref relPath_enc, bHttps);
             if (HTTP_STATUS_OK != nRet)
                 return nRet;
-            response = System.Text.Encoding.UTF8.GetChars(bResponse);
-            strResponse = new string(response);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bResponse));
             return HTTP_STATUS_OK;
         }
 
@@ -431,17 +417,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int HttpGetDigestOutSeg(string relPath, ref int httpState, ref string strResponse, bool bHttps, ref string strHttpResult)
         {
             int nRet;
-            string relPath_enc = null;
-            string strHttpResultWork = null;
-            char[] response;
+            string relPath_enc = string.Empty;
+            string strHttpResultWork = string.Empty;
             byte[] bResponse = null;
-            strHttpResultWork = string.Empty;
-            relPath_enc = string.Empty;
             nRet = HttpGetDigestOutSeg(relPath, ref httpState, ref bResponse, ref strHttpResultWork, ref relPath_enc, bHttps, ref strHttpResult);
             if (HTTP_STATUS_OK != nRet)
                 return nRet;
-            response = System.Text.Encoding.UTF8.GetChars(bResponse);
-            strResponse = new string(response);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bResponse));
             return HTTP_STATUS_OK;
         }
 
@@ -456,17 +438,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int HttpGetBasic(string relPath, ref int httpState, ref string strResponse, bool bHttps)
         {
             int nRet;
-            string relPath_enc = null;
-            string strHttpResult = null;
-            char[] response;
+            string relPath_enc = string.Empty;
+            string strHttpResult = string.Empty;
             byte[] bResponse = null;
-            strHttpResult = string.Empty;
-            relPath_enc = string.Empty;
             nRet = HttpGetBasic(relPath, ref httpState, ref bResponse, ref strHttpResult, ref relPath_enc, bHttps);
             if (HTTP_STATUS_OK != nRet)
                 return nRet;
-            response = System.Text.Encoding.UTF8.GetChars(bResponse);
-            strResponse = new string(response);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bResponse));
             return HTTP_STATUS_OK;
         }
 
@@ -482,17 +460,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int HttpGetBasicOutSeg(string relPath, ref int httpState, ref string strResponse, bool bHttps, ref string strHttpResult)
         {
             int nRet;
-            string relPath_enc = null;
-            string strHttpResultWork = null;
-            char[] response;
+            string relPath_enc = string.Empty;
+            string strHttpResultWork = string.Empty;
             byte[] bResponse = null;
-            strHttpResultWork = string.Empty;
-            relPath_enc = string.Empty;
             nRet = HttpGetBasicOutSeg(relPath, ref httpState, ref bResponse, ref strHttpResultWork, ref relPath_enc, bHttps, ref strHttpResult);
             if (HTTP_STATUS_OK != nRet)
                 return nRet;
-            response = System.Text.Encoding.UTF8.GetChars(bResponse);
-            strResponse = new string(response);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bResponse));
             return HTTP_STATUS_OK;
         }
 
@@ -524,12 +498,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <remarks>nHttpState, strResponseにはサーバから応答がない場合には</remarks>
         public int HttpPostOld(string strRelPath, ReadOnlyCollection<HttpContent> contentList, string fullPath, ref int nHttpState, ref string strResponse, bool bAuth, PostType postType, int contentCnt)
         {
-            string strResponseRet;
             WebResult webresult = HttpPostOld(strRelPath, contentList, fullPath, ResponseTypes.String, bAuth, postType, contentCnt);
 
             nHttpState = webresult.StatusCode;
-            strResponseRet = webresult.ResponseString;
-            strResponse = strResponseRet;
+            strResponse = webresult.ResponseString;
             if (IsSuccess(webresult.StatusCode) == false)
             {
                 return webresult.StatusCode;
@@ -552,13 +524,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns></returns>
         public int HttpPostFileDirect(string strRelPath, ReadOnlyCollection<HttpContent> contentList, string fullPath, ref int nHttpState, ref string strResponse, bool bAuth, PostType postType, Encoding encoding)
         {
-            string strResponseRet;
             WebResult webresult =
                 HttpPostFileDirect(strRelPath, contentList, fullPath, ResponseTypes.String, bAuth, postType, encoding);
 
             nHttpState = webresult.StatusCode;
-            strResponseRet = webresult.ResponseString;
-            strResponse = strResponseRet;
+            strResponse = webresult.ResponseString;
 
             if (IsSuccess(webresult.StatusCode) == false)
             {
@@ -599,7 +569,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (Array.IndexOf(arrayRes, (byte)38, codeField + 1, nLength) >= 0 && arrayRes[codeField + 5] == 1)
                 m_nEncryptState = (int)eEncryptState.On;
 
-            GC.KeepAlive(this);
             return true;
         }
 
@@ -664,7 +633,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         (
                           tmpHttpWebRequest.RequestUri, "Digest", new NetworkCredential(m_strSendUser, m_strSendPassword)
                         );
-                    tmpHttpWebRequest.Credentials = (ICredentials)myUserCache;
+                    tmpHttpWebRequest.Credentials = myUserCache;
                     tmpHttpWebRequest.PreAuthenticate = false;
                 }
 
@@ -693,10 +662,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     tmpHttpWebRequest.Connection = m_strHdrConnection;
                 }
 
-                WebProxy webProxy = m_Proxy;
-                if (webProxy != null)
+                if (m_Proxy != null)
                 {
-                    tmpHttpWebRequest.Proxy = (IWebProxy)webProxy;
+                    tmpHttpWebRequest.Proxy = m_Proxy;
                 }
             }
             catch (NotSupportedException)

@@ -79,8 +79,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 Uri uri = new Uri(strUriScheme + Uri.SchemeDelimiter + strHost);
                 m_BaseUri = uri;
                 m_Proxy = null;
-                int nPortNo = uri.Port;
-                m_nPortNo = nPortNo;
+                m_nPortNo = uri.Port;
                 TimeoutSend = nTimeout;
                 TimeoutRecv = nTimeout;
                 UserName = strUser;
@@ -153,8 +152,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 Uri uri = new Uri(strUriScheme + Uri.SchemeDelimiter + ipAddress);
                 m_BaseUri = uri;
                 m_Proxy = null;
-                int nPortNo = uri.Port;
-                m_nPortNo = nPortNo;
+                m_nPortNo = uri.Port;
                 TimeoutSend = nTimeout;
                 TimeoutRecv = nTimeout;
                 UserName = strUser;
@@ -225,8 +223,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 Uri uri = new Uri(strUriScheme + Uri.SchemeDelimiter + iPAddr);
                 m_BaseUri = uri;
                 m_Proxy = null;
-                int nPortNo = uri.Port;
-                m_nPortNo = nPortNo;
+                m_nPortNo = uri.Port;
                 TimeoutSend = nTimeout;
                 TimeoutRecv = nTimeout;
                 UserName = strUser;
@@ -256,10 +253,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 m_Proxy = null;
                 TimeoutSend = (int)eTimeout.Default;
                 TimeoutRecv = (int)eTimeout.Default;
-                string strWork = string.Empty;
-                UserName = strWork;
-                strWork = string.Empty;
-                Password = strWork;
+                UserName = string.Empty;
+                Password = string.Empty;
                 m_strLastOsErr = string.Empty;
                 bSucceeded = true;
             }
@@ -480,12 +475,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>エラー情報</returns>
         protected int SendRequest(WebRequest webReq, ResponseTypes resType, ref WebResult webRes)
         {
-            int nErrno = ERR_NORMAL_END;
             byte[] byJpgData = null;
 
-            nErrno = SendRequest(webReq, resType, ref webRes, ref byJpgData);
-
-            return nErrno;
+            return SendRequest(webReq, resType, ref webRes, ref byJpgData);
         }
 
         /// <summary>
@@ -512,29 +504,25 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (IOException exp1)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp1, -1);
                 m_strLastOsErr = exp1.Message;
                 nErrno = (int)eOperErr.ErrResponceData;
             }
             catch (ProtocolViolationException exp2)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp2, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp2, -1);
                 m_strLastOsErr = exp2.Message;
                 nErrno = (int)eOperErr.ErrResRcv;
             }
             catch (NotSupportedException exp3)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp3, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp3, -1);
                 m_strLastOsErr = exp3.Message;
                 nErrno = (int)eOperErr.ErrCreateRequest;
             }
             catch (WebException exp4)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_DEBUG, strWorkUri, exp4, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_DEBUG, webReq.RequestUri, exp4, -1);
                 m_strLastOsErr = exp4.Message;
                 nErrno = GetProtocolStatusCode(exp4.Response);
                 if ((int)eOperErr.ErrResponsStatusCode == nErrno)
@@ -556,8 +544,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception exp5)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp5, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp5, -1);
                 m_strLastOsErr = exp5.Message;
                 nErrno = (int)eOperErr.ErrUnknown;
             }
@@ -680,12 +667,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>エラー情報</returns>
         protected int SendRequestOutSeg(WebRequest webReq, ResponseTypes resType, ref WebResult webRes, ref string strHttpResult)
         {
-            int nErrno = ERR_NORMAL_END;
             byte[] byJpgData = null;
 
-            nErrno = SendRequestOutSeg(webReq, resType, ref webRes, ref byJpgData, ref strHttpResult);
-
-            return nErrno;
+            return SendRequestOutSeg(webReq, resType, ref webRes, ref byJpgData, ref strHttpResult);
         }
 
         /// <summary>
@@ -713,29 +697,25 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (IOException exp1)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp1, -1);
                 m_strLastOsErr = exp1.Message;
                 nErrno = (int)eOperErr.ErrResponceData;
             }
             catch (ProtocolViolationException exp2)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp2, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp2, -1);
                 m_strLastOsErr = exp2.Message;
                 nErrno = (int)eOperErr.ErrResRcv;
             }
             catch (NotSupportedException exp3)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp3, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp3, -1);
                 m_strLastOsErr = exp3.Message;
                 nErrno = (int)eOperErr.ErrCreateRequest;
             }
             catch (WebException exp4)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp4, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp4, -1);
                 m_strLastOsErr = exp4.Message;
                 nErrno = GetProtocolStatusCode(exp4.Response);
                 if ((int)eOperErr.ErrResponsStatusCode == nErrno)
@@ -767,8 +747,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception exp5)
             {
-                Uri strWorkUri = webReq.RequestUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkUri, exp5, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webReq.RequestUri, exp5, -1);
                 m_strLastOsErr = exp5.Message;
                 nErrno = (int)eOperErr.ErrUnknown;
             }
@@ -1090,14 +1069,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (IOException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrResponceData;
             }
             catch (WebException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = GetProtocolStatusCode(exp1.Response);
                 if ((int)eOperErr.ErrResponsStatusCode == nErrno)
                 {
@@ -1113,8 +1090,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrUnknown;
             }
             finally
@@ -1182,26 +1158,22 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (IOException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrResponceData;
             }
             catch (ProtocolViolationException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrResRcv;
             }
             catch (NotSupportedException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrCreateRequest;
             }
             catch (WebException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = GetProtocolStatusCode(exp1.Response);
                 if ((int)eOperErr.ErrResponsStatusCode == nErrno)
                 {
@@ -1217,8 +1189,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrUnknown;
             }
             finally
@@ -1258,14 +1229,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (IOException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrResponceData;
             }
             catch (WebException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = GetProtocolStatusCode(exp1.Response);
                 if ((int)eOperErr.ErrResponsStatusCode == nErrno)
                 {
@@ -1281,8 +1250,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrUnknown;
             }
             finally
@@ -1325,8 +1293,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (WebException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = GetProtocolStatusCode(exp1.Response);
                 if ((int)eOperErr.ErrResponsStatusCode == nErrno)
                 {
@@ -1342,14 +1309,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (ArgumentException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrParamIn;
             }
             catch (SystemException exp1)
             {
-                Uri strWorkBaseUri = webRes.ResponseUri;
-                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, strWorkBaseUri, exp1, -1);
+                WriteLog(AppLogCtrl.LogLevel.LOG_LV_WARN, webRes.ResponseUri, exp1, -1);
                 nErrno = (int)eOperErr.ErrUnknown;
             }
             finally

@@ -163,7 +163,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             set
             {
-                if ((1 <= value) && (16 >= value))
+                if (((int)eMinValue.ExecutiveParallelCount <= value) && ((int)eMaxValue.ExecutiveParallelCount >= value))
                 {
                     ProtocolCommon.m_ExecutiveParallelCount = value;
                     //並列実行用Semaphoreの生成
@@ -522,7 +522,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             try 
             {
-                Network aNetwork = new Network();
                 pNetworkInterfaceInfoArray = null;
                
                 int nRes = Network.GetNetworkCardInfo(ref pNetworkInterfaceInfoArray);
@@ -598,7 +597,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             catch (NetworkInformationException ex)
             {
                 m_strLastOsErr = ex.Message;
-                return (int)2021;
+                return 2021;
                 
             }
 
@@ -612,15 +611,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="waitTime">次の送信用待ち時間（ミリ秒）</param>
         protected static void WaitTime(int waitTime)
         {
-            System.DateTime dt = new System.DateTime();
-            System.DateTime cur = new System.DateTime();
-            System.TimeSpan ts;
+            System.TimeSpan ts = new System.TimeSpan(waitTime * 10000);
+            System.DateTime dt = System.DateTime.Now + ts;
 
-            ts = new System.TimeSpan(waitTime * 10000);
-            dt = System.DateTime.Now;
-            dt = dt + ts;
-
-            cur = System.DateTime.Now;
+            System.DateTime cur = System.DateTime.Now;
 
             if (dt > cur)
             {
@@ -639,8 +633,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="pParm">継承クラスが指定したパラメータ</param>
         protected void ReceivePacketThread(Object pParm)
         {
-            bool bBreakFlg = true;
-            if (bBreakFlg == SharedInstance.EnableLog)
+            if (true == SharedInstance.EnableLog)
             {
                 SharedInstance.AppLog.WriteOldDebug("Start Recv thread.");
             }
@@ -652,8 +645,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             IPEndPoint pRecvEndPoint = new IPEndPoint(IPAddress.Broadcast, aParm._nPortNo);
 
             pPrm = new AsyncRecvParm();
-            Socket aSocket = aParm._Socket;
-            pPrm.RecvSocket = aSocket;
+            pPrm.RecvSocket = aParm._Socket;
             pPrm.PortNo = aParm._nPortNo;
             pPrm.RecvBuf = m_pRecvPacketData;
             pPrm.MaxRecvBufSize = m_nRecvPacketSize;
@@ -671,8 +663,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         break;
                     }
 
-                    EndPoint point;
-                    point = pRecvEndPoint;
+                    EndPoint point = pRecvEndPoint;
 
                     // 受信開始
                     aParm._Socket.BeginReceiveFrom(m_pRecvPacketData, 0,
@@ -703,7 +694,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
             }
 
-            if (bBreakFlg == SharedInstance.EnableLog)
+            if (true == SharedInstance.EnableLog)
             {
                 SharedInstance.AppLog.WriteOldDebug("End of Recv thread.");
             }
@@ -714,7 +705,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         protected bool IsExistRecvPacket()
         {
             bool bRet = false;
-            Exception aEx = null;
             try
             {
                 RecvDataLock(true);
@@ -723,9 +713,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                aEx = e;
                 SharedInstance.AppLog.WriteOld(
-                    "IsExistRecvPacket errText:=" + aEx.Message);
+                    "IsExistRecvPacket errText:=" + e.Message);
             }
             return (bRet);
         }
@@ -756,7 +745,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="pBufArry">受信データへの参照</param>
         protected void AddRecvPacket(byte[] pBufArry)
         {
-            Exception aEx = null;
             if (null == pBufArry)
             {
                 SharedInstance.AppLog.WriteOld("AddRecvPacket. param is null.");
@@ -770,9 +758,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                aEx = e;
                 SharedInstance.AppLog.WriteOld(
-                    "AddRecvPacket errText:=" + aEx.Message);
+                    "AddRecvPacket errText:=" + e.Message);
             }
         }
 
@@ -781,7 +768,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>受信データ</returns>
         protected byte[] GetHeadRecvPacket()
         {
-            Exception aEx = null;
             byte[] pRet = null;
             try
             {
@@ -795,9 +781,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                aEx = e;
                 SharedInstance.AppLog.WriteOld(
-                    "GetHeadRecvPacket errText:=" + aEx.Message);
+                    "GetHeadRecvPacket errText:=" + e.Message);
             }
             finally
             {
@@ -809,7 +794,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <summary>受信データに対して、受信データの全消去を行う</summary>
         protected void ClearRecvPacket()
         {
-            Exception aEx = null;
             try
             {
                 RecvDataLock(true);
@@ -817,9 +801,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                aEx = e;
                 SharedInstance.AppLog.WriteOld(
-                    "ClearRecvPacket errText:=" + aEx.Message);
+                    "ClearRecvPacket errText:=" + e.Message);
             }
             finally
             {
@@ -884,7 +867,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     "GetHeadRecvPacket. errText:=" + e.Message);
                 return (byte*)0;
             }
-            GC.KeepAlive(this);
             return (pRet);
         }
 
@@ -893,8 +875,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="bLock">ロック（Lock=true,Unlock=false）</param>
         protected void Lock(LockKinds lockKind, bool bLock)
         {
-            Exception ex = null;
-
             //引数のチェック
             if (null == m_LockObject)
             {
@@ -917,8 +897,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                ex = e;
-                Debug.WriteLine("排他オブジェクトの操作でエラーが発生です。ご確認を！" + ex.ToString());
+                Debug.WriteLine("排他オブジェクトの操作でエラーが発生です。ご確認を！" + e.ToString());
             }
         }
 

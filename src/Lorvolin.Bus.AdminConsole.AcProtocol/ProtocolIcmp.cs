@@ -54,7 +54,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             const bool IS_MUTEX_OWNER = true;
             PingData pingData = (PingData)(threadParameter);
             ProtocolIcmp protocolIcmp = null;
-            Exception thException = null;
             IPAddress target = null;
             bool bIsOwner;
 
@@ -86,14 +85,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     pingData.Result = 200;
                 }
 
-                int nStatus = protocolIcmp.m_nIcmpState;
-                pingData.IcmpState = nStatus;
+                pingData.IcmpState = protocolIcmp.m_nIcmpState;
 
             }
             catch (Exception ex)
             {
-                thException = ex;
-                SharedInstance.AppLog.WriteOld((string.Format("Ping Start.{0:s} text:={1:s}", ConvertIp.ToString(pingData.IpAddr), thException.Message)));
+                SharedInstance.AppLog.WriteOld(string.Format("Ping Start.{0:s} text:={1:s}", ConvertIp.ToString(pingData.IpAddr), ex.Message));
                 pingData.Result = 2003;
             }
             finally
@@ -123,7 +120,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             bool bIsOwner;
             object[] objectArry;
             CancellationTokenSource pingTaskCancelSrc;
-            Exception thException = null;
             IPAddress target = null;
 
             objectArry = (object[])threadParameter;
@@ -171,8 +167,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // Ping 実行
                 int result = protocolIcmp.PingTTL(target, pingData.Timeout);
                 // Ping状態は結果のコールバックの前に設定する
-                int nStatus = protocolIcmp.m_nIcmpState;
-                pingData.IcmpState = nStatus;
+                pingData.IcmpState = protocolIcmp.m_nIcmpState;
 
                 if (200 != result)
                 {
@@ -190,8 +185,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception ex)
             {
-                thException = ex;
-                SharedInstance.AppLog.WriteOld((string.Format("Ping Start.{0:s} text:={1:s}", ConvertIp.ToString(pingData.IpAddr), thException.Message)));
+                SharedInstance.AppLog.WriteOld(string.Format("Ping Start.{0:s} text:={1:s}", ConvertIp.ToString(pingData.IpAddr), ex.Message));
 
                 pingData.Result = 2003;
                 // call delegate (Ping処理結果)
@@ -252,7 +246,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             : base()
         {
             // initialize timeout value to 15 seconds
-            m_nTimeout = 15 * 1000;
+            m_nTimeout = (int)eTimeout.Default;
         }
 
         /// <summary>
@@ -433,7 +427,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 throw new ArgumentNullException("ipAddress");
             }
 
-            byte[] ipBytes = (ipAddress.GetAddressBytes());
+            byte[] ipBytes = ipAddress.GetAddressBytes();
             Int32 Total = 0;
             Int32 i = 0, nLen = ipBytes.Length;
             if (0 < nLen)
@@ -498,7 +492,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         public int Ping(IPAddress ipAddress)
         {
-            return this.Ping(ipAddress, 15 * 1000 );
+            return this.Ping(ipAddress, (int)eTimeout.Default);
         }
 
         public void PingTTL(ref PingData[] pingDataArry, int pingTimeout, int segmentHopLimit, DelegateCallbackPingExecute callback, CancellationTokenSource cancelTokenSrc)
@@ -637,7 +631,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 throw new ArgumentNullException("ipAddress");
             }
 
-            ipBytes = (ipAddress.GetAddressBytes());
+            ipBytes = ipAddress.GetAddressBytes();
             Int32 Total = 0;
             Int32 i = 0, nLen = ipBytes.Length;
             if (0 < nLen)

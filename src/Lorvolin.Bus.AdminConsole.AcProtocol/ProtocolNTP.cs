@@ -196,7 +196,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int result;
             TimeInfo timeInfo = null;
             int targetAddress = this.GetIPv4AddrByHost(hostName);
-            timeInfo = null;
             result = this.RequestTimeInfo(targetAddress, ref timeInfo);
             if (200 == result)
             {

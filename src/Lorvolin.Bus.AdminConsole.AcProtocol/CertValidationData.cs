@@ -269,8 +269,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             // Revoked
             _bNotRevoded = false;
             // Verification time
-            DateTime nowTime = DateTime.Now;
-            _verificationTime = nowTime;
+            _verificationTime = DateTime.Now;
 
             // server
 
@@ -327,8 +326,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             _serverSerialNumber = certificate.GetSerialNumberString();
 
             // Expiration Date comparisons are performed internally by saving in DateTime format.
-            DateTime dt = default(DateTime);
-            if (DateTime.TryParse(_serverExpirationDateString, out dt) == true)
+            DateTime dt;
+            if (DateTime.TryParse(_serverExpirationDateString, out dt))
             {
                 _serverExpirationDate = dt;
             }
@@ -341,13 +340,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public void SetRootData(X509Chain chain)
         {
             // Get the last chain information
-            X509Certificate2 last = null;
             if (chain.ChainElements.Count > 0)
             {
-                using (var tmpCert = new X509Certificate2(chain.ChainElements[chain.ChainElements.Count - 1].Certificate))
+                using (var last = new X509Certificate2(chain.ChainElements[chain.ChainElements.Count - 1].Certificate))
                 {
-                    last = tmpCert;
-
                     _rootSubject = last.Subject;
                     _rootThumbprint = last.Thumbprint;
                 }

@@ -219,7 +219,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
 
         public DetectedDeviceInfoCamera(DetectedDeviceInfoCamera src)
-            : base((BootpInfoDevice)src)
+            : base(src)
         {
             this.m_pCodeBlocks = src.m_pCodeBlocks;
             this.m_Condition = src.m_Condition;
@@ -234,10 +234,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         unsafe public DetectedDeviceInfoCamera(byte* pMacAddr, byte* pPacketBuf)
         {
             this.CreateCodeBlock(pPacketBuf, ref this.m_OperationCode, ref this.m_pCodeBlocks);
-            ArrayList lst = this.m_pCodeBlocks;
-            if (null != lst)
+            if (null != this.m_pCodeBlocks)
             {
-                this.AnalyzeDeviceInfo(pMacAddr, lst);
+                this.AnalyzeDeviceInfo(pMacAddr, this.m_pCodeBlocks);
             }
             return;
         }

@@ -184,7 +184,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             NetworkInterfaceInfo[] ifList = null;
             try
             {
-                ifList = null;
                 nRet = Network.GetNetworkCardInfo(ref ifList);
             }
             catch (Exception ex)
@@ -196,7 +195,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 return (true);
             }
-            return ((2 == nRet / 100 ? true : false));
+            return (2 == nRet / 100);
         }
 
 

@@ -925,7 +925,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             object sendData, ref int nHttpState, ref string strResponse)
         {
             // 入力チェック
-            bool bJudge = true;
             if (sendData == null)
             {
                 return (2002);
@@ -944,7 +943,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (typeof(System.String) == sendData.GetType())
             {
                 string strBuf = (string)sendData;
-                return (bJudge == string.IsNullOrEmpty(strBuf)) ? AcCommonConst.AcProtocol.HTTP_STATUS_OK
+                return (true == string.IsNullOrEmpty(strBuf)) ? AcCommonConst.AcProtocol.HTTP_STATUS_OK
                                                                 : SendSplit(reqHttp, httpFileStream, strBuf.ToCharArray(), ref nHttpState, ref strResponse);
             }
 
